@@ -10,6 +10,9 @@ internal unsafe partial class Module1
 		MA_tree = tree(null, "3 B A 13 12 23 22 87 86 10B 10A 109 108 107 106 417 416 415 414 413 412 823 822 821 820 81F 81E 81D 81C 81B 81A 819 818 80F 808", 1);
 		MT_tree = (node**)calloc(3, (uint)sizeof(node*));
 		MT_tree[1] = tree(null, "3 5", 4);
+		MT_tree[2] = tree(null, "5 21 23 41 1 1 9 1 3 22", 2);
+		CBP_tree = tree(null, "2B 29 4D 1D 97 93 11F 1C 96 92 11E 33 11B 117 113 1B 95 91 11D 31 119 115 111 4F 10F 10D 203 2F 10B 107 207 1A 94 90 11C 4E 10E 10C 202 30 118 114 110 2E 10A 106 206 32 11A 116 112 2D 109 105 205 2C 108 104 204 F 2A 28 4C", 1);
+		MV_tree = tree(null, "3 5 9 11 43 85 84 83 20B 20A 209 411 410 40F 40E 40D 40C", 0);
 		DCsL_tree = tree(null, "C 4 5 D E 1E 3E 7E FE", 0);
 		DCsC_tree = tree(null, "4 5 6 E 1E 3E 7E FE 1FE", 0);
 		int r = 0;
@@ -135,8 +138,13 @@ internal unsafe partial class Module1
 		temporal_reference = get_bits(10);
 		picture_coding_type = get_bits(3);
 		get_bits(16);
+		if (picture_coding_type == 2)
+		{
+			full_pel_forward_vector = get_bits(1) == 1;
+			forward_f = 1 << (forward_r_size = (forward_f_code = (int)get_bits(3)) - 1);
+		}
 		next_start();
-		if (picture_coding_type != 1) return false;
+		if (picture_coding_type > 2) return false;
 		cur_frame = 1 - past_frame;
 		while (next_start_code >= 0x101 && next_start_code <= 0x1AF) slice();
 		past_frame = cur_frame;
@@ -150,6 +158,7 @@ internal unsafe partial class Module1
 		while (get_bits(1) == 1) get_bits(8);
 		previous_macroblock_address = (int)((slice_vertical_position - 1) * mb_width) - 1;
 		past_intra_address = -2;
+		recon_right_for_prev = recon_down_for_prev = 0;
 		while (show_bits(23) != 0) macroblock();
 		next_start();
 	}
@@ -160,29 +169,84 @@ internal unsafe partial class Module1
 		macroblock_address_increment = 0;
 		while ((v = walk(MA_tree)) > 33) if (v > 34) macroblock_address_increment += 33;
 		macroblock_address = previous_macroblock_address + (int)(macroblock_address_increment += (uint)v);
-		macro_x = (int)(macroblock_address % mb_width);
-		macro_y = (int)(macroblock_address / mb_width);
-		macroblock_type = (uint)walk(MT_tree[picture_coding_type]);
-		macroblock_quant = (macroblock_type & 1) != 0;
-		macroblock_intra = (macroblock_type & 4) != 0;
-		if (macroblock_quant) quantizer_scale = (int)get_bits(5);
-		if (macroblock_address - past_intra_address > 1) dct_dc_y_past = dct_dc_cb_past = dct_dc_cr_past = 1024;
-		past_intra_address = macroblock_address;
-		for (int i = 0; i < 6; i++) block(i);
+		for (int a = previous_macroblock_address; a++ < macroblock_address; )
+		{
+			macro_x = (int)(a % mb_width);
+			macro_y = (int)(a / mb_width);
+			macroblock_type = a < macroblock_address ? 0 : (uint)walk(MT_tree[picture_coding_type]);
+			macroblock_quant = (macroblock_type & 1) != 0;
+			macroblock_pattern = (macroblock_type & 2) != 0;
+			macroblock_intra = (macroblock_type & 4) != 0;
+			macroblock_motion_forward = (macroblock_type & 8) != 0;
+			if (macroblock_quant) quantizer_scale = (int)get_bits(5);
+			if (macroblock_motion_forward)
+			{
+				recon_right_for = motion_vector(ref recon_right_for_prev);
+				recon_down_for = motion_vector(ref recon_down_for_prev);
+			}
+			else recon_right_for = recon_down_for = recon_right_for_prev = recon_down_for_prev = 0;
+			if (!macroblock_intra) predict();
+			else
+			{
+				if (a - past_intra_address > 1) dct_dc_y_past = dct_dc_cb_past = dct_dc_cr_past = 1024;
+				past_intra_address = a;
+			}
+			coded_block_pattern = macroblock_intra ? 63 : macroblock_pattern ? (uint)walk(CBP_tree) : 0;
+			for (int i = 0; i < 6; i++) if ((coded_block_pattern & 32 >> i) != 0) block(i);
+		}
 		previous_macroblock_address = macroblock_address;
+	}
+
+	static int motion_vector(ref int prev)
+	{
+		int m = walk(MV_tree);
+		if (m != 0)
+		{
+			bool negative = get_bits(1) == 1;
+			m = (m - 1) * forward_f + (int)get_bits(forward_r_size) + 1;
+			prev += negative ? -m : m;
+		}
+		if (prev >= 16 * forward_f) prev -= 32 * forward_f;
+		if (prev < -16 * forward_f) prev += 32 * forward_f;
+		return full_pel_forward_vector ? prev * 2 : prev;
+	}
+
+	static void predict()
+	{
+		for (int c = 0; c < 3; c++)
+		{
+			int n = c == 0 ? 16 : 8, rx = c == 0 ? recon_right_for : recon_right_for / 2, ry = c == 0 ? recon_down_for : recon_down_for / 2;
+			int*** f = c == 0 ? frame_buffer_Y : c == 1 ? frame_buffer_Cb : frame_buffer_Cr;
+			right_for = rx >> 1;
+			right_half_for = rx & 1;
+			down_for = ry >> 1;
+			down_half_for = ry & 1;
+			for (int y = macro_y * n; y < macro_y * n + n; y++)
+				for (int x = macro_x * n; x < macro_x * n + n; x++)
+				{
+					int** p = f[past_frame] + y + down_for;
+					int X = x + right_for;
+					f[cur_frame][y][x] = (p[0][X] + p[0][X + right_half_for] + p[down_half_for][X] + p[down_half_for][X + right_half_for] + 2) >> 2;
+				}
+		}
 	}
 
 	static void block(int i)
 	{
 		memset(dct_recon, 0, 128);
-		int s = walk(i < 4 ? DCsL_tree : DCsC_tree), d = 0;
-		if (s > 0 && (d = (int)get_bits(s)) >> s - 1 == 0) d += 1 - (1 << s);
-		d = d * 8 + (i < 4 ? dct_dc_y_past : i > 4 ? dct_dc_cr_past : dct_dc_cb_past);
-		if (i < 4) dct_dc_y_past = d; else if (i > 4) dct_dc_cr_past = d; else dct_dc_cb_past = d;
-		dct_recon[0] = (short)d;
-		for (int k = 1; ; k++)
+		int k = 0;
+		if (macroblock_intra)
 		{
-			int v = walk(RLC_tree);
+			int s = walk(i < 4 ? DCsL_tree : DCsC_tree), d = 0;
+			if (s > 0 && (d = (int)get_bits(s)) >> s - 1 == 0) d += 1 - (1 << s);
+			d = d * 8 + (i < 4 ? dct_dc_y_past : i > 4 ? dct_dc_cr_past : dct_dc_cb_past);
+			if (i < 4) dct_dc_y_past = d; else if (i > 4) dct_dc_cr_past = d; else dct_dc_cb_past = d;
+			dct_recon[0] = (short)d;
+			k = 1;
+		}
+		for (; ; k++)
+		{
+			int v = k == 0 && show_bits(1) == 1 ? (int)get_bits(1) : walk(RLC_tree);
 			run = v >> 8;
 			level = v & 255;
 			if (v == 0x2001) break;
@@ -196,14 +260,18 @@ internal unsafe partial class Module1
 			else if (get_bits(1) == 1) level = -level;
 			dct_zz.value[k += run] = level;
 			coordinate z = zig_zag[k];
-			int r = 2 * dct_zz.value[k] * quantizer_scale * intra_quant[z.y][z.x] / 16;
+			int r = (2 * level + (macroblock_intra ? 0 : Math.Sign(level))) * quantizer_scale * (macroblock_intra ? intra_quant : non_intra_quant)[z.y][z.x] / 16;
 			if ((r & 1) == 0) r -= Math.Sign(r);
 			dct_recon[z.y * 8 + z.x] = (short)Math.Max(-2048, Math.Min(2047, r));
 		}
 		idct();
 		int n = i < 4 ? 16 : 8, x = macro_x * n + (i & 1) * 8 % n, y = macro_y * n + (i & 2) * 4 % n;
 		int** f = (i < 4 ? frame_buffer_Y : i > 4 ? frame_buffer_Cr : frame_buffer_Cb)[cur_frame];
-		for (int p = 0; p < 64; p++) f[y + p / 8][x + p % 8] = clamp(pel.value[p]);
+		for (int p = 0; p < 64; p++)
+		{
+			int* q = &f[y + p / 8][x + p % 8];
+			*q = clamp((macroblock_intra ? 0 : *q) + pel.value[p]);
+		}
 	}
 
 	static void idct()
