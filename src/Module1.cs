@@ -9,7 +9,7 @@ internal unsafe partial class Module1
     internal static int bit_count;
 
     // variable-length code trees and run/level decoding
-    internal static node2* RLC_tree;
+    internal static node* RLC_tree;
     /// <summary>
     /// These hold the result of the most recent run/level code until the coefficient is stored.
     /// </summary>

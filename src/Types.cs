@@ -1,6 +1,5 @@
 global using System;
 global using System.Drawing;
-global using node2 = node;
 
 internal unsafe struct node
 {
