@@ -182,53 +182,53 @@ internal unsafe partial class Module1
     public static extern void OperatorDelete(void* pointer);
 
     [DllImport("MSVCR90.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void free(void* p0);
+    public static extern void free(void* pointer);
 
     [DllImport("MSVCR90.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void* malloc(uint p0);
+    public static extern void* malloc(uint size);
 
     [DllImport("MSVCR90.dll", EntryPoint = "calloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void* calloc(uint p0, uint p1);
+    public static extern void* calloc(uint count, uint size);
 
     [DllImport("MSVCR90.dll", EntryPoint = "memset", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void* memset(void* p0, int p1, uint p2);
+    public static extern void* memset(void* pointer, int value, uint count);
 
     [DllImport("MSVCR90.dll", EntryPoint = "memcpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void* memcpy(void* p0, void* p1, uint p2);
+    public static extern void* memcpy(void* destination, void* source, uint count);
 
     /// <summary>
     /// in_file is a C runtime FILE pointer from this DLL, so only the stream functions declared
     /// here can use it.
     /// </summary>
     [DllImport("MSVCR90.dll", EntryPoint = "fopen", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern _iobuf* fopen(sbyte* p0, sbyte* p1);
+    public static extern _iobuf* fopen(sbyte* filename, sbyte* mode);
 
     [DllImport("MSVCR90.dll", EntryPoint = "fclose", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fclose(_iobuf* p0);
+    public static extern int fclose(_iobuf* stream);
 
     /// <summary>
     /// fgetpos and fsetpos take a 64-bit fpos_t, which matches long*. They can record and restore
     /// positions that fseek's 32-bit offset cannot reach.
     /// </summary>
     [DllImport("MSVCR90.dll", EntryPoint = "fsetpos", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fsetpos(_iobuf* p0, long* p1);
+    public static extern int fsetpos(_iobuf* stream, long* position);
 
     [DllImport("MSVCR90.dll", EntryPoint = "getc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int getc(_iobuf* p0);
+    public static extern int getc(_iobuf* stream);
 
     /// <summary>
     /// The offset is a C long, which is 32 bits on Windows, so a single seek can move at most about
     /// 2 GB.
     /// </summary>
     [DllImport("MSVCR90.dll", EntryPoint = "fseek", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fseek(_iobuf* p0, int p1, int p2);
+    public static extern int fseek(_iobuf* stream, int offset, int origin);
 
     [DllImport("MSVCR90.dll", EntryPoint = "fgetpos", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fgetpos(_iobuf* p0, long* p1);
+    public static extern int fgetpos(_iobuf* stream, long* position);
 
     [DllImport("MSVCR90.dll", EntryPoint = "exit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void exit(int p0);
+    public static extern void exit(int status);
 
     [DllImport("MSVCR90.dll", EntryPoint = "system", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int system(sbyte* p0);
+    public static extern int system(sbyte* command);
 }
