@@ -239,9 +239,8 @@ internal unsafe partial class Module1
 		{
 			int s = walk(i < 4 ? DCsL_tree : DCsC_tree), d = 0;
 			if (s > 0 && (d = (int)get_bits(s)) >> s - 1 == 0) d += 1 - (1 << s);
-			d = d * 8 + (i < 4 ? dct_dc_y_past : i > 4 ? dct_dc_cr_past : dct_dc_cb_past);
-			if (i < 4) dct_dc_y_past = d; else if (i > 4) dct_dc_cr_past = d; else dct_dc_cb_past = d;
-			dct_recon[0] = (short)d;
+			ref int past = ref i < 4 ? ref dct_dc_y_past : ref i > 4 ? ref dct_dc_cr_past : ref dct_dc_cb_past;
+			dct_recon[0] = (short)(past += d * 8);
 			k = 1;
 		}
 		for (; ; k++)
